@@ -22,6 +22,7 @@ namespace FwUpdateUI
         private Label PercentLabel;
         private const int WINDOW_SPACING_MARGIN = 10;
         private enum WindowLocation { TOP, LEFT, RIGHT };
+        private enum State { NotStarted };
         private RichTextBox StatusLogBox;
         /// <summary>
         /// Delay in ms handed to CloseUI after success: 10 s here, against 3 s in the simple form.

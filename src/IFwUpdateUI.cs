@@ -24,7 +24,7 @@ namespace FwUpdateUI
         void SetNumFiles(int numFiles);
         void SetDownloadTime(int bytes, int time);
 
-        void SwiServiceCrash(int state, int errorCode);
+        void CallaRexCrash(int state, int errorCode);
         void FdtCrash();
 
         //Manage/Process the user actions that the contorls or constructor did
