@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FwUpdateUI.Tests
+{
+    /// <summary>
+    /// Runs FwUpdateUI as the firmware tool does: a fresh registry folder written with stubs/reg,
+    /// the tool's processes from stubs/bin, and the program started through stubs/run.
+    /// </summary>
+    sealed class ProgramRun : IDisposable
+    {
+        public static readonly string Stubs = FindStubs();
+        public static readonly string[] FirmwareUpdate =
+            { "BytesDownloaded", "DownloadTime", "Error", "FileCount", "State", "TotalBytes", "UpdateTime", "UIMode" };
+
+        readonly string folder = Path.Combine(Path.GetTempPath(), "fwui-" + Guid.NewGuid().ToString("N"));
+        readonly List<Process> tools = new List<Process>();
+        Process program;
+
+        public string Registry { get { return Path.Combine(folder, "registry"); } }
+
+        static string FindStubs()
+        {
+            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+                if (File.Exists(Path.Combine(dir.FullName, "stubs", "run")))
+                    return Path.Combine(dir.FullName, "stubs");
+            throw new InvalidOperationException("stubs/ not found");
+        }
+
+        public ProgramRun()
+        {
+            Directory.CreateDirectory(Registry);
+        }
+
+        /// <summary>
+        /// A firmware update's nine values, all 0 but UpdateInProgress 1, State 1 and UIMode.
+        /// </summary>
+        public static ProgramRun Update(int uiMode, params string[] leaveOut)
+        {
+            var run = new ProgramRun();
+            foreach (var name in FirmwareUpdate.Except(leaveOut))
+                run.Set(name, name == "UIMode" ? uiMode : name == "State" ? 1 : 0);
+            if (!leaveOut.Contains("UpdateInProgress"))
+                run.Set("UpdateInProgress", 1);
+            return run;
+        }
+
+        Process Start(string file, string arguments)
+        {
+            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false };
+            info.EnvironmentVariables["REGISTRY_ROOT"] = Registry;
+            info.EnvironmentVariables["PROGRAMDATA"] = folder;
+            info.EnvironmentVariables.Remove("LD_PRELOAD");
+            return Process.Start(info);
+        }
+
+        public void Set(string name, int value)
+        {
+            Start(Path.Combine(Stubs, "reg"), "set " + name + " " + value).WaitForExit();
+        }
+
+        public void Delete(string name)
+        {
+            Start(Path.Combine(Stubs, "reg"), "delete" + (name == null ? "" : " " + name)).WaitForExit();
+        }
+
+        /// <summary>Starts the service's or the tool's process, such as CallaRex or fdt.</summary>
+        public ProgramRun With(params string[] names)
+        {
+            foreach (var name in names)
+                tools.Add(Start(Path.Combine(Stubs, "bin", name), "600"));
+            return this;
+        }
+
+        public ProgramRun Start()
+        {
+            program = Start(Path.Combine(Stubs, "run"),
+                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FwUpdateUI.exe") + "\"");
+            return this;
+        }
+
+        /// <summary>Waits for the program to end and returns its exit code, or null while it runs.</summary>
+        public int? Exit(int seconds)
+        {
+            return program.WaitForExit(seconds * 1000) ? program.ExitCode : (int?)null;
+        }
+
+        public string Log
+        {
+            get
+            {
+                var logs = Path.Combine(folder, "Contoso Devices", "Logs", "FWDLUI");
+                if (!Directory.Exists(logs)) return "";
+                using (var stream = new FileStream(Directory.GetFiles(logs).Single(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var reader = new StreamReader(stream))
+                    return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>Waits until the log holds the text, and fails after the given time.</summary>
+        public void Await(string text, int seconds = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!Log.Contains(text))
+            {
+                Assert.True(DateTime.Now < until, "Not logged: " + text + "\n" + Log);
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in tools.Concat(new[] { program }).Where(p => p != null))
+            {
+                if (!process.HasExited) process.Kill();
+                process.Dispose();
+            }
+            Directory.Delete(folder, true);
+        }
+    }
+}
