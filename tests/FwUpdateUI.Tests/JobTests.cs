@@ -154,7 +154,7 @@ namespace FwUpdateUI.Tests
                 Assert.Null(run.Exit(4));
 
                 // A click on the window's margin, beside its controls.
-                var click = Process.Start("xdotool", "search --name ^39%$|^37%$ mousemove --window %1 4 4 click 1");
+                var click = Process.Start("xdotool", "search --name ^37%$ mousemove --window %1 4 4 click 1");
                 click.WaitForExit();
                 Assert.Equal(0, run.Exit(10));
                 Assert.Contains("Detected a click, and window is set to close when clicked.", run.Log);

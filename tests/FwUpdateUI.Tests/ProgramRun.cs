@@ -34,6 +34,17 @@ namespace FwUpdateUI.Tests
             throw new InvalidOperationException("stubs/ not found");
         }
 
+        static bool logInitialized;
+
+        /// <summary>Logging of the code run in the test process goes to a folder of its own.</summary>
+        public static void InitializeLog()
+        {
+            if (logInitialized) return;
+            Environment.SetEnvironmentVariable("PROGRAMDATA", Path.Combine(Path.GetTempPath(), "fwui-tests-" + Guid.NewGuid().ToString("N")));
+            ToolboxDebug.Initialize();
+            logInitialized = true;
+        }
+
         public ProgramRun()
         {
             Directory.CreateDirectory(Registry);

@@ -11,6 +11,11 @@ namespace FwUpdateUI.Tests
     /// </summary>
     public class RegistryTests
     {
+        static RegistryTests()
+        {
+            ProgramRun.InitializeLog();
+        }
+
         class Reader : RegistryReader
         {
             public RegistryKeyLite Key { get { return FwDownloadRegKey; } }

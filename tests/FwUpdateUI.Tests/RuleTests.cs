@@ -18,9 +18,7 @@ namespace FwUpdateUI.Tests
 
         static RuleTests()
         {
-            // Logging writes under %PROGRAMDATA%, so every test here logs to a folder of its own.
-            Environment.SetEnvironmentVariable("PROGRAMDATA", Path.Combine(Path.GetTempPath(), "fwui-rules-" + Guid.NewGuid().ToString("N")));
-            ToolboxDebug.Initialize();
+            ProgramRun.InitializeLog();
         }
 
         [Fact]
