@@ -232,16 +232,14 @@ namespace FwUpdateUI.Tests
                 run.Set("State", 1);
                 run.Set("UpdateInProgress", 1);
                 run.Await("Detected another FW update.");
-                run.Await("Starting watchers and timers.");
                 int reset = run.Log.LastIndexOf("Resetting states for new FW update.");
-                run.Await(Title("0%"));
+                run.Await(Title("0%"), from: reset);
                 Thread.Sleep(700);
                 run.Set("State", 6);
-                run.Await(Title("37%"));
-                Assert.True(run.Log.LastIndexOf(Title("37%")) > reset);
+                run.Await(Title("37%"), from: reset);
                 run.Set("UpdateInProgress", 0);
+                run.Await(Text(SimpleSuccess), from: reset);
                 AssertEndsAfter(run, 3);
-                Assert.True(run.Log.LastIndexOf(Text(SimpleSuccess)) > reset);
             }
         }
 

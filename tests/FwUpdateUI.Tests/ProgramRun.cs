@@ -115,11 +115,11 @@ namespace FwUpdateUI.Tests
             }
         }
 
-        /// <summary>Waits until the log holds the text, and fails after the given time.</summary>
-        public void Await(string text, int seconds = 20)
+        /// <summary>Waits until the log holds the text past the given position, and fails after the given time.</summary>
+        public void Await(string text, int seconds = 20, int from = 0)
         {
             var until = DateTime.Now.AddSeconds(seconds);
-            while (!Log.Contains(text))
+            while (Log.IndexOf(text, from, StringComparison.Ordinal) < 0)
             {
                 Assert.True(DateTime.Now < until, "Not logged: " + text + "\n" + Log);
                 Thread.Sleep(100);

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace FwUpdateUI.Tests
@@ -58,7 +57,9 @@ namespace FwUpdateUI.Tests
                     Assert.True(changed.Wait(5000));
 
                     NativeMethods.SetEvent(exit);
-                    Assert.True(Task.Run(() => watcher.Join()).Wait(5000));
+                    var joining = new Thread(watcher.Join);
+                    joining.Start();
+                    Assert.True(joining.Join(5000));
                     NativeMethods.CloseHandle(exit);
                 }
             }
