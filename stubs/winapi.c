@@ -39,7 +39,7 @@ enum kind { FREE, EVENT, KEY, POWER };
 struct notification {
     int inotify_fd;
     int cancel_fd[2];
-    uintptr_t event;
+    uintptr_t key, event;
     struct notification *next;
 };
 
@@ -302,11 +302,10 @@ static void *notify_thread(void *arg)
     struct notification *n = arg;
     wait_for_change(n);
     pthread_mutex_lock(&lock);
-    for (size_t i = 0; i < table_size; i++) {
-        if (table[i].kind != KEY) continue;
-        for (struct notification **p = &table[i].pending; *p; p = &(*p)->next)
-            if (*p == n) { *p = n->next; break; }
-    }
+    /* A closed key has already dropped its pending list; its handle is never reused. */
+    struct handle *k = lookup(n->key, KEY);
+    for (struct notification **p = k ? &k->pending : NULL; p && *p; p = &(*p)->next)
+        if (*p == n) { *p = n->next; break; }
     pthread_mutex_unlock(&lock);
     SetEvent(n->event);
     free_notification(n);
@@ -317,6 +316,7 @@ long RegNotifyChangeKeyValue(uintptr_t key, BOOL watch_subtree, DWORD filter, ui
 {
     (void)watch_subtree; (void)filter;
     struct notification *n = calloc(1, sizeof *n);
+    n->key = key;
     n->event = event;
     pthread_mutex_lock(&lock);
     struct handle *k = lookup(key, KEY);

@@ -18,7 +18,7 @@ namespace FwUpdateUI.Tests
     {
         public static readonly string Stubs = FindStubs();
         public static readonly string[] FirmwareUpdate =
-            { "BytesDownloaded", "DownloadTime", "Error", "FileCount", "State", "TotalBytes", "UpdateTime", "UIMode" };
+            { "BytesDownloaded", "DownloadTime", "Error", "FileCount", "State", "TotalBytes", "UpdateTime", "UpdateInProgress", "UIMode" };
 
         readonly string folder = Path.Combine(Path.GetTempPath(), "fwui-" + Guid.NewGuid().ToString("N"));
         readonly List<Process> tools = new List<Process>();
@@ -57,9 +57,7 @@ namespace FwUpdateUI.Tests
         {
             var run = new ProgramRun();
             foreach (var name in FirmwareUpdate.Except(leaveOut))
-                run.Set(name, name == "UIMode" ? uiMode : name == "State" ? 1 : 0);
-            if (!leaveOut.Contains("UpdateInProgress"))
-                run.Set("UpdateInProgress", 1);
+                run.Set(name, name == "UIMode" ? uiMode : name == "State" || name == "UpdateInProgress" ? 1 : 0);
             return run;
         }
 
@@ -75,11 +73,6 @@ namespace FwUpdateUI.Tests
         public void Set(string name, int value)
         {
             Start(Path.Combine(Stubs, "reg"), "set " + name + " " + value).WaitForExit();
-        }
-
-        public void Delete(string name)
-        {
-            Start(Path.Combine(Stubs, "reg"), "delete" + (name == null ? "" : " " + name)).WaitForExit();
         }
 
         /// <summary>Starts the service's or the tool's process, such as CallaRex or fdt.</summary>
