@@ -190,7 +190,7 @@ namespace FwUpdateUI
             }
             // Each step ends one state and credits its share, so jumping ahead counts every state
             // in between as complete; those states are begun and ended at once.
-            while (state > activeState)
+            while (state > activeState && activeState < (int)EnumeratedStates.TOOL_SHUTDOWN_STATE)
                 IncrementState();
             // Only the landing state is subscribed, so states passed over never report progress to
             // the manager.

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -174,9 +175,13 @@ namespace FwUpdateUI.Tests
                 int length = run.Log.Length;
                 Thread.Sleep(1500);
                 Assert.DoesNotContain("Percent changed", run.Log.Substring(length));
-                run.Set("Error", 13);
+                // The update stays in progress past the 3 s close, so the window is reset with State 12.
+                run.Await("Resetting states for new FW update.");
+                Thread.Sleep(1000);
+                run.Set("Error", 9);
                 run.Set("UpdateInProgress", 0);
                 Assert.Equal(0, run.Exit(10));
+                Assert.True(Regex.Matches(run.Log, "Attempted to increment state beyond defined states.").Count <= 1);
             }
         }
 

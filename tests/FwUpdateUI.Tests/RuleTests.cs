@@ -91,6 +91,17 @@ namespace FwUpdateUI.Tests
             manager.Stop();
         }
 
+        [Fact]
+        public void StateManagerStopsAtTheShutdownStateForAStatePastIt()
+        {
+            var manager = NewStateManager();
+            var thread = new System.Threading.Thread(() => manager.AdvanceState(12)) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(5000));
+            Assert.Equal((int)StateManager.EnumeratedStates.TOOL_SHUTDOWN_STATE, manager.GetState());
+            manager.Stop();
+        }
+
         static string Text(Form form, string control)
         {
             return form.Controls[control].Text;
