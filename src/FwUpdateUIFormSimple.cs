@@ -339,14 +339,16 @@ namespace FwUpdateUI
            if ((aMessage.Msg == 0x11) // WM_QUERYENDSESSION
                 || (aMessage.Msg == 0x16)) // WM_ENDSESSION
             {
-                // A pending reboot closes the UI at once, with no delay.
+                // A pending reboot lets the session end and closes the UI at once, with no delay.
                 if (FwUpdateObserver.rebootRequired)
                 {
+                    aMessage.Result = (IntPtr)1;
                     OnCloseUI(new ApplicationCloseEventArgs(0));
                 }
                 // Both messages return without reaching base.WndProc, so Windows Forms does not
                 // handle them. For WM_QUERYENDSESSION, Windows reads the Result left in the
-                // message as whether the session may end.
+                // message as whether the session may end: 0, which blocks it, unless a reboot is
+                // pending.
                 return;
             }
 

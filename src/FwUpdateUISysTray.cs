@@ -76,8 +76,12 @@ namespace FwUpdateUI
             // it will change the balloon title and text.
             notifIcon.Visible = true;
             // Each later change calls ShowBalloonTip again, so the balloon is shown anew on every
-            // update rather than edited in place.
-            notifIcon.ShowBalloonTip(BALLOON_DISPLAY_INTERVAL);
+            // update rather than edited in place. ShowBalloonTip refuses an empty text, so the
+            // balloon appears only once a text has been set.
+            if (!string.IsNullOrEmpty(notifIcon.BalloonTipText))
+            {
+                notifIcon.ShowBalloonTip(BALLOON_DISPLAY_INTERVAL);
+            }
         }
 
         /// <summary>
@@ -261,8 +265,12 @@ namespace FwUpdateUI
 
             notifIcon.BalloonTipText = textString;
             // Setting the text alone does not change a balloon already on screen. It only appears
-            // once the balloon is shown again.
-            notifIcon.ShowBalloonTip(BALLOON_DISPLAY_INTERVAL);
+            // once the balloon is shown again. An empty text, as for a state without a status
+            // string, is not shown.
+            if (!string.IsNullOrEmpty(notifIcon.BalloonTipText))
+            {
+                notifIcon.ShowBalloonTip(BALLOON_DISPLAY_INTERVAL);
+            }
         }
 
         /// <summary>
@@ -272,8 +280,12 @@ namespace FwUpdateUI
         private void UpdateTitle(string titleString)
         {
             notifIcon.BalloonTipTitle = titleString;
-            // Same as UpdateText: the new title is visible only once the balloon is shown again.
-            notifIcon.ShowBalloonTip(BALLOON_DISPLAY_INTERVAL);
+            // Same as UpdateText: the new title is visible only once the balloon is shown again,
+            // and only with a text.
+            if (!string.IsNullOrEmpty(notifIcon.BalloonTipText))
+            {
+                notifIcon.ShowBalloonTip(BALLOON_DISPLAY_INTERVAL);
+            }
         }
     }
 }

@@ -325,10 +325,15 @@ namespace FwUpdateUI
             // negative value ends the process at once.
             if (e.interval > 0)
             {
-                Monitor.TryEnter(UserInterface);
+                // The timer is armed even when another thread holds the lock, which is then
+                // released only if it was taken here.
+                bool lockTaken = Monitor.TryEnter(UserInterface);
                 applicationCloseTimer.Interval = (double)e.interval;
                 applicationCloseTimer.Start();
-                Monitor.Exit(UserInterface);
+                if (lockTaken)
+                {
+                    Monitor.Exit(UserInterface);
+                }
             }
             else
             {
@@ -359,12 +364,16 @@ namespace FwUpdateUI
                 interval = PROCESS_CHECK_INTERVAL;
             }
 
-            Monitor.TryEnter(UserInterface);
+            // As in HandleUICloseEvent, the lock is released only if it was taken here.
+            bool lockTaken = Monitor.TryEnter(UserInterface);
             // Setting Interval on a running System.Timers.Timer restarts its countdown, so a
             // second close request pushes the close out again.
             applicationCloseTimer.Interval = (double)interval;
             applicationCloseTimer.Start();
-            Monitor.Exit(UserInterface);
+            if (lockTaken)
+            {
+                Monitor.Exit(UserInterface);
+            }
         }
 
         /// <summary>

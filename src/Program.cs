@@ -46,9 +46,9 @@ namespace FwUpdateUI
 
                     // The power request is cleared when the application stops.
                     IntPtr PowerRequest = NativeMethods.PowerCreateRequest(ref context);
-                    // Away mode keeps the system running with the display off instead of sleeping
-                    // while the update is in progress.
-                    NativeMethods.PowerSetRequest(PowerRequest, NativeMethods.PowerRequestType.PowerRequestAwayModeRequired);
+                    // A system-required request keeps the system from sleeping while the update is
+                    // in progress.
+                    NativeMethods.PowerSetRequest(PowerRequest, NativeMethods.PowerRequestType.PowerRequestSystemRequired);
 
                     try
                     {
@@ -105,7 +105,7 @@ namespace FwUpdateUI
                     finally
                     {
                         // Use 'finally' block to ensure that power request is always cleared.
-                        NativeMethods.PowerClearRequest(PowerRequest, NativeMethods.PowerRequestType.PowerRequestAwayModeRequired);
+                        NativeMethods.PowerClearRequest(PowerRequest, NativeMethods.PowerRequestType.PowerRequestSystemRequired);
                         NativeMethods.CloseHandle(PowerRequest);
                     }
 

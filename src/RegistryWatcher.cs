@@ -117,8 +117,9 @@ namespace FwUpdateUI
                     {
                         // Registry key is gone, shutdown wait.
                         ToolboxDebug.LogMsg("Registry value for " + Value + " returned null; the handle was closed or the registry key does not exist.");
-                        // The thread ends here, so this value is no longer watched.
-                        return;
+                        // The loop ends here and the thread closes its event, so this value is no
+                        // longer watched.
+                        break;
                     }
 
                     // If we did not wake up because of an exit event, and the values weren't what we started with,

@@ -238,8 +238,9 @@ namespace FwUpdateUI
         public void ModifyStateMagnitude(int index, int magnitude)
         {
             // The replacement is an untimed State with zero headway and no subscribers; the old
-            // one's timer and overtime setup are not carried over. Only the active state is
-            // resubscribed here; a later one is subscribed when AdvanceState reaches it.
+            // one's timer is stopped, and its overtime setup is not carried over. Only the active
+            // state is resubscribed here; a later one is subscribed when AdvanceState reaches it.
+            states[index].End();
             states[index] = new State(states[index].shares, magnitude);
             if (index == activeState)
                 Subscribe();
@@ -424,7 +425,9 @@ namespace FwUpdateUI
         {
             // Crediting must come before BeginOvertime, which swaps in the overtime shares and so
             // changes StateShareAsPercent. After this, the overtime run fills the uncredited
-            // percent in proportion to its 200 shares.
+            // percent in proportion to its 200 shares. A state left before its timer's tick
+            // arrived is no longer active and gets no overtime.
+            if (sender != states[activeState]) return;
             pastPercentComponent += (int)StateShareAsPercent();
             states[activeState].BeginOvertime();
         }

@@ -141,10 +141,13 @@ namespace FwUpdateUI
             string s;
             s = DateTime.Now.ToString("dddd, MMMM dd, yyyy H:mm:ss:ffff");
 
-            using (StreamWriter sw = new StreamWriter(m_strFileToOpen, true))
+            lock (m_locker)
             {
-                sw.WriteLine("===========");
-                sw.WriteLine("Log Ended - " + s);
+                using (StreamWriter sw = new StreamWriter(m_strFileToOpen, true))
+                {
+                    sw.WriteLine("===========");
+                    sw.WriteLine("Log Ended - " + s);
+                }
             }
         }
     }

@@ -92,6 +92,8 @@ namespace FwUpdateUI.Tests
                 run.Await(Text(SimpleSuccess));
                 Assert.Contains(Title("100%"), run.Log);
                 AssertEndsAfter(run, 3);
+                // The power request keeps the system from sleeping during the update.
+                Assert.Contains("PowerSetRequest(SystemRequired)", run.Errors);
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -61,14 +62,25 @@ namespace FwUpdateUI.Tests
             return run;
         }
 
-        Process Start(string file, string arguments)
+        Process Start(string file, string arguments, bool readErrors = false)
         {
-            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false };
+            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = readErrors };
             info.EnvironmentVariables["REGISTRY_ROOT"] = Registry;
             info.EnvironmentVariables["PROGRAMDATA"] = folder;
             info.EnvironmentVariables.Remove("LD_PRELOAD");
-            return Process.Start(info);
+            var process = Process.Start(info);
+            if (readErrors)
+            {
+                process.ErrorDataReceived += (sender, e) => { lock (errors) errors.AppendLine(e.Data); };
+                process.BeginErrorReadLine();
+            }
+            return process;
         }
+
+        readonly StringBuilder errors = new StringBuilder();
+
+        /// <summary>What the program printed to stderr, where the Windows stand-in reports its calls.</summary>
+        public string Errors { get { lock (errors) return errors.ToString(); } }
 
         public void Set(string name, int value)
         {
@@ -86,7 +98,7 @@ namespace FwUpdateUI.Tests
         public ProgramRun Start()
         {
             program = Start(Path.Combine(Stubs, "run"),
-                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FwUpdateUI.exe") + "\"");
+                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FwUpdateUI.exe") + "\"", true);
             return this;
         }
 

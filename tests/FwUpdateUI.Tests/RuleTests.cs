@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -95,7 +96,7 @@ namespace FwUpdateUI.Tests
         public void StateManagerStopsAtTheShutdownStateForAStatePastIt()
         {
             var manager = NewStateManager();
-            var thread = new System.Threading.Thread(() => manager.AdvanceState(12)) { IsBackground = true };
+            var thread = new Thread(() => manager.AdvanceState(12)) { IsBackground = true };
             thread.Start();
             Assert.True(thread.Join(5000));
             Assert.Equal((int)StateManager.EnumeratedStates.TOOL_SHUTDOWN_STATE, manager.GetState());
@@ -172,6 +173,69 @@ namespace FwUpdateUI.Tests
                     FwUpdateObserver.rebootRequired = false;
                 }
                 Assert.Null(closeAfter);
+
+                // With a reboot pending, the end of the session is let through and the close asked at once.
+                var query = new object[] { Message.Create(form.Handle, 0x11, IntPtr.Zero, IntPtr.Zero) };
+                FwUpdateObserver.rebootRequired = true;
+                try
+                {
+                    typeof(FwUpdateUIFormSimple).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, query);
+                }
+                finally
+                {
+                    FwUpdateObserver.rebootRequired = false;
+                }
+                Assert.Equal((IntPtr)1, ((Message)query[0]).Result);
+                Assert.Equal(0, closeAfter);
+            }
+        }
+
+        class Observer : ObserverBase
+        {
+            public Observer(IFwUpdateUI userInterface)
+            {
+                UserInterface = userInterface;
+                applicationCloseTimer = new System.Timers.Timer();
+            }
+            public System.Timers.Timer CloseTimer { get { return applicationCloseTimer; } }
+            public void Close(int interval) { HandleUICloseEvent(this, new ApplicationCloseEventArgs(interval)); }
+            public void CloseTimed() { HandleUICloseEventTimed(this, new ApplicationCloseEventArgs(0)); }
+            protected override bool CheckRegistryKey() { return true; }
+            protected override void InitializeUIFields() { }
+            protected override void Start() { }
+            protected override void CloseApplication(object sender, System.Timers.ElapsedEventArgs e) { }
+            protected override void DisplayFinalResults() { }
+            protected override void Join() { }
+        }
+
+        [Fact]
+        public void CloseRequestArmsTheCloseTimerWhileAnotherThreadHoldsTheUI()
+        {
+            using (var run = new ProgramRun())
+            using (var form = new FwUpdateUIFormSimple())
+            {
+                run.Set("DisplayTime", 10000);
+                Environment.SetEnvironmentVariable("REGISTRY_ROOT", run.Registry);
+                var observer = new Observer(form);
+                var held = new ManualResetEventSlim();
+                var release = new ManualResetEventSlim();
+                var holder = new Thread(() => { lock (form) { held.Set(); release.Wait(); } });
+                holder.Start();
+                held.Wait();
+                try
+                {
+                    observer.Close(3000);
+                    Assert.Equal(3000, observer.CloseTimer.Interval);
+                    observer.CloseTimed();
+                    Assert.Equal(10000, observer.CloseTimer.Interval);
+                    Assert.True(observer.CloseTimer.Enabled);
+                }
+                finally
+                {
+                    release.Set();
+                    holder.Join();
+                    observer.CloseTimer.Dispose();
+                }
             }
         }
 
