@@ -163,22 +163,14 @@ namespace FwUpdateUI.Tests
                 Assert.Equal(3000, closeAfter);
 
                 closeAfter = null;
-                FwUpdateObserver.rebootRequired = true;
-                try
-                {
-                    form.SetFailure(6, 12);
-                }
-                finally
-                {
-                    FwUpdateObserver.rebootRequired = false;
-                }
-                Assert.Null(closeAfter);
-
-                // With a reboot pending, the end of the session is let through and the close asked at once.
                 var query = new object[] { Message.Create(form.Handle, 0x11, IntPtr.Zero, IntPtr.Zero) };
                 FwUpdateObserver.rebootRequired = true;
                 try
                 {
+                    form.SetFailure(6, 12);
+                    Assert.Null(closeAfter);
+
+                    // With a reboot pending, the end of the session is let through and the close asked at once.
                     typeof(FwUpdateUIFormSimple).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, query);
                 }
                 finally
