@@ -83,7 +83,7 @@ namespace FwUpdateUI
             downloadTimeWatcher = makeWatcherForRegValue(REG_VALUE_DOWNLOAD_TIME, HandleDownloadTimeChangeEvent);
 
             // setup timer for closing application windows
-            applicationCloseTimer = new System.Timers.Timer(3000);
+            applicationCloseTimer = new System.Timers.Timer(SHOW_RESULTS_INTERVAL);
             // Fires once, 3000 ms after it is started. Elapsed runs on a thread-pool thread, so
             // CloseApplication runs off the UI thread.
             applicationCloseTimer.AutoReset = false;
@@ -93,12 +93,12 @@ namespace FwUpdateUI
             Fdt2DllInUse = GetFwUpdateRegValue(REG_VALUE_USE_FDT2_DLL);
 
             // initialize timers
-            processCheckTimer = new System.Timers.Timer(5000);
+            processCheckTimer = new System.Timers.Timer(PROCESS_CHECK_INTERVAL);
             // Repeats every 5000 ms until stopped, because AutoReset defaults to true. The
             // completion check below repeats every 3000 ms.
             processCheckTimer.Elapsed += processCheck;
 
-            completionCheckTimer = new System.Timers.Timer(3000);
+            completionCheckTimer = new System.Timers.Timer(COMPLETION_CHECK_INTERVAL);
             completionCheckTimer.Elapsed += completionCheck;
 
             // make user interface visible

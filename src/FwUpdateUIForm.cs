@@ -13,7 +13,7 @@ namespace FwUpdateUI
     public class FwUpdateUIForm : Form, IFwUpdateUI
     {
         // message set used for error text
-        private int errorMessageSet = 1;
+        private int errorMessageSet = UIText.ADVANCED_MESSAGES;
         private IContainer components;
         private ProgressBar bytesDownloadedProgressBar;
         private Label status;

@@ -24,7 +24,7 @@ namespace FwUpdateUI
         /// </summary>
         private const int SHOW_RESULTS_INTERVAL = 3000;
 
-        private int errorMessageSet = 0;
+        private int errorMessageSet = UIText.SIMPLE_MESSAGES;
         private enum WindowLocation { TOP, LEFT, RIGHT };
         private IContainer components;
         private Label TitleLabel;

@@ -14,11 +14,6 @@ namespace FwUpdateUI
     {
         private const int TOOL_SHUTDOWN_STATE = 11;
         private const int ERROR_MESSAGE_MODE = 14;
-        /// <summary>
-        /// Passed with UNRECOVERABLE_ERROR_CODE (13). ObserverBase tests the same state with the
-        /// literal 12, so the two must change together.
-        /// </summary>
-        private const int UNRECOVERABLE_ERROR_STATE = 12;
 
 
         /// <summary>

@@ -59,6 +59,10 @@ namespace FwUpdateUI
         /// it.
         /// </summary>
         protected const int UNRECOVERABLE_ERROR_CODE = 13;
+        /// <summary>
+        /// Passed with UNRECOVERABLE_ERROR_CODE. The State value 12 fails the update at once.
+        /// </summary>
+        protected const int UNRECOVERABLE_ERROR_STATE = 12;
 
         /// <summary>
         /// Sets whether to reset the firmware update process. This should only be set to
@@ -199,11 +203,9 @@ namespace FwUpdateUI
                     return;
                 }
 
-                // State 12 is the unrecoverable error state
-                if (regState == 12)
+                if (regState == UNRECOVERABLE_ERROR_STATE)
                 {
-                    // 12 matches UNRECOVERABLE_ERROR_STATE in MsgDisplayObserver. StateManager is
-                    // stopped before the failure, as on the other failure paths.
+                    // StateManager is stopped before the failure, as on the other failure paths.
                     StateManager.Instance.Stop();
                     UserInterface.SetFailure(regState, UNRECOVERABLE_ERROR_CODE);
                     // Returns before AdvanceState, so StateManager never receives 12 as a state.
@@ -232,9 +234,8 @@ namespace FwUpdateUI
                 int bytes = GetFwUpdateRegValue(REG_VALUE_TOTAL_BYTES);
 
                 ToolboxDebug.LogMsg("Detected change of download size. New count: " + bytes.ToString() + " bytes");
-                // The index 6 must match the one in HandleCurrentBytesChangeEvent. The total set
-                // here is the magnitude that downloaded bytes advance against.
-                StateManager.Instance.ModifyStateMagnitude(6, bytes);
+                // The total set here is the magnitude that downloaded bytes advance against.
+                StateManager.Instance.ModifyStateMagnitude((int)StateManager.EnumeratedStates.FIRMWARE_DOWNLOAD_STATE, bytes);
                 UserInterface.SetBytes(GetFwUpdateRegValue(REG_VALUE_BYTES_DOWNLOADED), bytes);
             }
         }
@@ -255,7 +256,7 @@ namespace FwUpdateUI
                 ToolboxDebug.LogMsg("Detected change of byte count. New count: " + currentBytes.ToString() + " of " +
                     totalBytes.ToString() + " bytes");
                 // Passes the cumulative BytesDownloaded value, not a delta since the last event.
-                StateManager.Instance.AdvanceStateProgress(6, currentBytes);
+                StateManager.Instance.AdvanceStateProgress((int)StateManager.EnumeratedStates.FIRMWARE_DOWNLOAD_STATE, currentBytes);
 
                 UserInterface.SetBytes(currentBytes, totalBytes);
             }

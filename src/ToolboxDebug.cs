@@ -52,12 +52,12 @@ namespace FwUpdateUI
             WriteLogHeader();
 
             // Delete old log files: get a list of files sorted by the timestamp in their names
-            string[] fileList = Directory.GetFiles(m_strLogPath, "FwUpdateUI_Log" + "*.txt"); // Get file list which have same pattern as log files
+            string[] fileList = Directory.GetFiles(m_strLogPath, LOG_FILE_BASE_NAME + "*" + LOG_FILE_EXTENSION); // Get file list which have same pattern as log files
             if (fileList.Length >= MAX_FILES)
             {
                 // Deletes the oldest so that nine files remain, the new one among them: with 12
                 // files, j = 3.
-                int j = fileList.Length - 10 + 1;
+                int j = fileList.Length - MAX_FILES + 1;
                 try
                 {
                     Array.Sort(fileList); // ascending order alphabetically
