@@ -329,7 +329,7 @@ namespace FwUpdateUI
                 // The timer is armed even when another thread holds the lock, which is then
                 // released only if it was taken here.
                 bool lockTaken = Monitor.TryEnter(UserInterface);
-                applicationCloseTimer.Interval = (double)e.interval;
+                applicationCloseTimer.Interval = e.interval;
                 applicationCloseTimer.Start();
                 if (lockTaken)
                 {
@@ -369,7 +369,7 @@ namespace FwUpdateUI
             bool lockTaken = Monitor.TryEnter(UserInterface);
             // Setting Interval on a running System.Timers.Timer restarts its countdown, so a
             // second close request pushes the close out again.
-            applicationCloseTimer.Interval = (double)interval;
+            applicationCloseTimer.Interval = interval;
             applicationCloseTimer.Start();
             if (lockTaken)
             {

@@ -94,7 +94,7 @@ namespace FwUpdateUI
                                 break;
                         }
 
-                        if (startApplication == true)
+                        if (startApplication)
                         {
                             // There is no main form, so Run returns only when the message loop is
                             // told to exit. The observers' Exit ends the process with

@@ -31,7 +31,7 @@ namespace FwUpdateUI
         public bool OpenKey(string subKey, int options)
         {
             // Open the root hkey at 0x80000002L which corresponds to HKEY_LOCAL_MACHINE
-            UIntPtr hkey = (UIntPtr)Convert.ToUInt32(0x80000002L);
+            UIntPtr hkey = (UIntPtr)0x80000002u;
 
             // Open the subkey
             IntPtr hsubkey;

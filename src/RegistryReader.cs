@@ -108,7 +108,7 @@ namespace FwUpdateUI
         {
             // There is no fallback here: a missing UpdateInProgress value returns null, and the
             // unboxing cast throws.
-            return (int)FwDownloadRegKey.GetValue(RegistryReader.REG_VALUE_UPDATE_IN_PROGRESS);
+            return (int)FwDownloadRegKey.GetValue(REG_VALUE_UPDATE_IN_PROGRESS);
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace FwUpdateUI
         {
             int previousValue = 0;
             // Manual-reset, so the event stays set until the ResetEvent below.
-            IntPtr hEvent = NativeMethods.CreateEvent((IntPtr)0, true, false, null);
+            IntPtr hEvent = NativeMethods.CreateEvent(IntPtr.Zero, true, false, null);
 
             IntPtr[] WaitEvents = new IntPtr[NUM_OF_HANDLES];
             WaitEvents[EXIT_EVENT_SIGNALED] = eEvent;

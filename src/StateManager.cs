@@ -370,39 +370,33 @@ namespace FwUpdateUI
         {
             // Placeholder with zero shares, magnitude 1 and no timer, so Begin and End do nothing
             // and it adds nothing to the percent.
-            State state = new State();
-            states.Add(state);
+            states.Add(new State());
         }
 
         private void AddNewState(int shares)
         {
-            State state = new State(shares);
-            states.Add(state);
+            states.Add(new State(shares));
         }
 
         private void AddNewState(int shares, int magnitude)
         {
-            State state = new State(shares, magnitude);
-            states.Add(state);
+            states.Add(new State(shares, magnitude));
         }
 
         private void AddNewTimedState(int shares, int estimate, int interval)
         {
-            State state = new State(shares, estimate, interval);
-            states.Add(state);
+            states.Add(new State(shares, estimate, interval));
         }
 
         private void AddNewTimedState(int shares, int estimate, int interval, int otShares, int otEstimate, int otInterval)
         {
-            State state = new State(shares, estimate, interval, otShares, otEstimate, otInterval);
-            states.Add(state);
+            states.Add(new State(shares, estimate, interval, otShares, otEstimate, otInterval));
         }
 
         // Wrapper function to fire the PercentChanged event
         private void OnPercentChange(PercentChangedEventArgs e)
         {
-            EventHandler<PercentChangedEventArgs> e2 = PercentChanged;
-            e2?.Invoke(this, e);
+            PercentChanged?.Invoke(this, e);
         }
 
         // Handler which recalculates total percentage on progress of the active state.
@@ -579,14 +573,12 @@ namespace FwUpdateUI
 
             private void OnProgressChange(EventArgs e)
             {
-                EventHandler<EventArgs> e2 = ProgressChanged;
-                e2?.Invoke(this, e);
+                ProgressChanged?.Invoke(this, e);
             }
 
             private void OnOvertimeBegin(EventArgs e)
             {
-                EventHandler<System.EventArgs> e2 = OvertimeBegin;
-                e2?.Invoke(this, e);
+                OvertimeBegin?.Invoke(this, e);
             }
 
             public void Dispose()

@@ -89,9 +89,7 @@ namespace FwUpdateUI
         /// <param name="msg">Text to add to ToolboxDebug log file.</param>
         static public void LogMsg(string msg)
         {
-            string sLine;
-            DateTime t = DateTime.Now;
-            sLine = t.ToString() + ":  " + msg;
+            string sLine = DateTime.Now.ToString() + ":  " + msg;
             // Each line reopens the file in append mode under the lock, so writes from timer
             // threads don't interleave. Initialize must run first to set the path.
             lock (m_locker)
@@ -125,8 +123,7 @@ namespace FwUpdateUI
         /// </summary>
         private static void WriteLogHeader()
         {
-            string s;
-            s = DateTime.Now.ToString("dddd, MMMM dd, yyyy H:mm:ss:ffff");
+            string s = DateTime.Now.ToString("dddd, MMMM dd, yyyy H:mm:ss:ffff");
             using (StreamWriter sw = new StreamWriter(m_strFileToOpen))
             {
                 sw.WriteLine("=========== FwUpdateUI (" + Assembly.GetExecutingAssembly().GetName().Version + ") - " + s + " ===========");
@@ -138,8 +135,7 @@ namespace FwUpdateUI
         /// </summary>
         static public void EndLog()
         {
-            string s;
-            s = DateTime.Now.ToString("dddd, MMMM dd, yyyy H:mm:ss:ffff");
+            string s = DateTime.Now.ToString("dddd, MMMM dd, yyyy H:mm:ss:ffff");
 
             lock (m_locker)
             {
