@@ -389,13 +389,12 @@ namespace FwUpdateUI
             ToolboxDebug.LogMsg("Performing check for CallaRex process");
 
             // Check if the CallaRex is running
-            Process[] pname = Process.GetProcessesByName(CALLAREX_PROCESS_NAME);
-            // pname and pName differ only in case, one for each service process name.
-            Process[] pName = Process.GetProcessesByName(CALLAREXU_PROCESS_NAME);
+            Process[] callaRexProcesses = Process.GetProcessesByName(CALLAREX_PROCESS_NAME);
+            Process[] callaRexUProcesses = Process.GetProcessesByName(CALLAREXU_PROCESS_NAME);
 
             // The service is checked before the tool, so its absence is reported even when the DLL
             // setting skips the tool check.
-            if (pname.Length == 0 && pName.Length == 0)
+            if (callaRexProcesses.Length == 0 && callaRexUProcesses.Length == 0)
             {
                 lock (UserInterface)
                 {
@@ -423,20 +422,20 @@ namespace FwUpdateUI
             ToolboxDebug.LogMsg("Performing check for FDT process");
 
             // Check if the tool is running 
-            Process[] processlist = Process.GetProcessesByName(FIRMWARE_TOOL_PROCESS_NAME);
-            Process[] processlist2 = Process.GetProcessesByName(FIRMWARE_TOOL_2_PROCESS_NAME);
-            if (processlist.Length != 0)
+            Process[] fdtProcesses = Process.GetProcessesByName(FIRMWARE_TOOL_PROCESS_NAME);
+            Process[] fdt2Processes = Process.GetProcessesByName(FIRMWARE_TOOL_2_PROCESS_NAME);
+            if (fdtProcesses.Length != 0)
             {
                 ToolboxDebug.LogMsg("Found FDT process");
             }
 
-            if (processlist2.Length != 0)
+            if (fdt2Processes.Length != 0)
             {
                 ToolboxDebug.LogMsg("Found FDT2 process");
             }
 
             // Either tool process running is enough to keep the update going.
-            if (processlist.Length == 0 && processlist2.Length == 0)
+            if (fdtProcesses.Length == 0 && fdt2Processes.Length == 0)
             {
                 // FDT process stopped and didnt set UpdateInProgress to false
                 lock (UserInterface)

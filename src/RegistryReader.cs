@@ -85,11 +85,11 @@ namespace FwUpdateUI
         /// <param name="valueName"></param>
         public int GetFwUpdateRegValue(string valueName)
         {
-            object temp = FwDownloadRegKey.GetValue(valueName);
-            if (temp != null)
+            object value = FwDownloadRegKey.GetValue(valueName);
+            if (value != null)
             {
                 // The key holds 32-bit REG_DWORD values, and GetValue returns them as a boxed int.
-                return (int)temp;
+                return (int)value;
             }
             else
             {

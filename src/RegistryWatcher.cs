@@ -34,7 +34,7 @@ namespace FwUpdateUI
         /// <summary>
         /// Owned by the observer and shared by all watchers. This class never closes it.
         /// </summary>
-        private IntPtr eEvent;
+        private IntPtr exitEvent;
 
         /// <summary>
         /// Delgate to call when the value changes.
@@ -59,7 +59,7 @@ namespace FwUpdateUI
             monitorThread = new Thread(new ThreadStart(registryWatcherThread));
 
             // Event to wait for to die
-            eEvent = ExitEvent;
+            exitEvent = ExitEvent;
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace FwUpdateUI
             IntPtr hEvent = NativeMethods.CreateEvent(IntPtr.Zero, true, false, null);
 
             IntPtr[] WaitEvents = new IntPtr[NUM_OF_HANDLES];
-            WaitEvents[EXIT_EVENT_SIGNALED] = eEvent;
+            WaitEvents[EXIT_EVENT_SIGNALED] = exitEvent;
             WaitEvents[REG_CHANGE_EVENT_SIGNALED] = hEvent;
 
             while (true)

@@ -56,12 +56,12 @@ namespace FwUpdateUI
             if (fileList.Length >= MAX_FILES)
             {
                 // Deletes the oldest so that nine files remain, the new one among them: with 12
-                // files, j = 3.
-                int j = fileList.Length - MAX_FILES + 1;
+                // files, three are deleted.
+                int filesToDelete = fileList.Length - MAX_FILES + 1;
                 try
                 {
                     Array.Sort(fileList); // ascending order alphabetically
-                    for (int i = 0; i < j; i++)
+                    for (int i = 0; i < filesToDelete; i++)
                     {
                         try
                         {
@@ -123,10 +123,10 @@ namespace FwUpdateUI
         /// </summary>
         private static void WriteLogHeader()
         {
-            string s = DateTime.Now.ToString("dddd, MMMM dd, yyyy H:mm:ss:ffff");
+            string timestamp = DateTime.Now.ToString("dddd, MMMM dd, yyyy H:mm:ss:ffff");
             using (StreamWriter sw = new StreamWriter(m_strFileToOpen))
             {
-                sw.WriteLine("=========== FwUpdateUI (" + Assembly.GetExecutingAssembly().GetName().Version + ") - " + s + " ===========");
+                sw.WriteLine("=========== FwUpdateUI (" + Assembly.GetExecutingAssembly().GetName().Version + ") - " + timestamp + " ===========");
             }
         }
 
@@ -135,14 +135,14 @@ namespace FwUpdateUI
         /// </summary>
         static public void EndLog()
         {
-            string s = DateTime.Now.ToString("dddd, MMMM dd, yyyy H:mm:ss:ffff");
+            string timestamp = DateTime.Now.ToString("dddd, MMMM dd, yyyy H:mm:ss:ffff");
 
             lock (m_locker)
             {
                 using (StreamWriter sw = new StreamWriter(m_strFileToOpen, true))
                 {
                     sw.WriteLine("===========");
-                    sw.WriteLine("Log Ended - " + s);
+                    sw.WriteLine("Log Ended - " + timestamp);
                 }
             }
         }
