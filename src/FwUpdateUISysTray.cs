@@ -76,12 +76,8 @@ namespace FwUpdateUI
             // it will change the balloon title and text.
             notifIcon.Visible = true;
             // Each later change calls ShowBalloonTip again, so the balloon is shown anew on every
-            // update rather than edited in place. ShowBalloonTip refuses an empty text, so the
-            // balloon appears only once a text has been set.
-            if (!string.IsNullOrEmpty(notifIcon.BalloonTipText))
-            {
-                notifIcon.ShowBalloonTip(BALLOON_DISPLAY_INTERVAL);
-            }
+            // update rather than edited in place.
+            ShowBalloon();
         }
 
         /// <summary>
@@ -265,12 +261,8 @@ namespace FwUpdateUI
 
             notifIcon.BalloonTipText = textString;
             // Setting the text alone does not change a balloon already on screen. It only appears
-            // once the balloon is shown again. An empty text, as for a state without a status
-            // string, is not shown.
-            if (!string.IsNullOrEmpty(notifIcon.BalloonTipText))
-            {
-                notifIcon.ShowBalloonTip(BALLOON_DISPLAY_INTERVAL);
-            }
+            // once the balloon is shown again.
+            ShowBalloon();
         }
 
         /// <summary>
@@ -280,8 +272,17 @@ namespace FwUpdateUI
         private void UpdateTitle(string titleString)
         {
             notifIcon.BalloonTipTitle = titleString;
-            // Same as UpdateText: the new title is visible only once the balloon is shown again,
-            // and only with a text.
+            // Same as UpdateText: the new title is visible only once the balloon is shown again.
+            ShowBalloon();
+        }
+
+        /// <summary>
+        /// Shows the balloon. ShowBalloonTip refuses an empty text, so the balloon appears only
+        /// once a text has been set; an empty one, as for a state without a status string, is not
+        /// shown.
+        /// </summary>
+        private void ShowBalloon()
+        {
             if (!string.IsNullOrEmpty(notifIcon.BalloonTipText))
             {
                 notifIcon.ShowBalloonTip(BALLOON_DISPLAY_INTERVAL);
